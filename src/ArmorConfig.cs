@@ -109,7 +109,7 @@ internal static class ArmorConfig
     /// </summary>
     private static readonly HashSet<string> Warnings = new();
 
-    private static void Warn(string text)
+    internal static void Warn(string text)
     {
         if (Warnings.Add(text))
             Logger.CreateLogSource("NovaChitinArmor").LogWarning(text);

@@ -106,6 +106,7 @@ internal static class ArmorVisuals {
       // are recalculated afterwards, so they follow the new winding. The index count must be a
       // multiple of three, or the last swap reads past the array.
       for (int i = 0; i < triangles.Length; i += 3) (triangles[i + 1],triangles[i + 2]) = (triangles[i + 2],triangles[i + 1]);
+      if (part.Slot == "Legs") for (int i = 0; i < vertices.Length; ++i) vertices[i] = FitBody(vertices[i]);
       if (part.Slot == "Helmet") {
         // IndexOf gives -1 when a bone name is absent, and the rebinding below is then skipped.
         int head = Array.IndexOf(model.Bones, "Head"), neck = Array.IndexOf(model.Bones, "Neck");
@@ -477,6 +478,7 @@ internal static class ArmorVisuals {
       skin.rootBone = vis.m_bodyModel.rootBone; skin.bones = assigned; skin.quality = SkinQuality.Bone4;
       skin.localBounds = AnimationBounds(vis, part.Mesh); skin.updateWhenOffscreen = false;
     }
+    if (slot == "Chest") AttachLining(vis, root);
     return root;
   }
 
