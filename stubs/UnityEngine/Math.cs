@@ -13,7 +13,6 @@ namespace UnityEngine
         public float magnitude => MathF.Sqrt(x * x + y * y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
         public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return new(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t); }
-        public override string ToString() => $"({x:0.####}, {y:0.####})";
     }
 
     public struct Vector3(float x, float y, float z)
@@ -35,7 +34,6 @@ namespace UnityEngine
         public static Vector3 Min(Vector3 a, Vector3 b) => new(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y), MathF.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y), MathF.Max(a.z, b.z));
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
-        public override string ToString() => $"({x:0.#####}, {y:0.#####}, {z:0.#####})";
     }
 
     public struct Vector4(float x, float y, float z, float w)
@@ -167,7 +165,6 @@ namespace UnityEngine
             static byte Byte(float v) => (byte)MathF.Round(Mathf.Clamp01(v) * 255f);
             return new(Byte(c.r), Byte(c.g), Byte(c.b), Byte(c.a));
         }
-        public override string ToString() => $"RGBA({r:0.###}, {g:0.###}, {b:0.###}, {a:0.###})";
     }
 
     public struct Color32(byte r, byte g, byte b, byte a)
@@ -185,7 +182,6 @@ namespace UnityEngine
         public void Encapsulate(Bounds bounds) { Encapsulate(bounds.min); Encapsulate(bounds.max); }
         public void Expand(Vector3 amount) => size += amount;
         private void SetMinMax(Vector3 low, Vector3 high) { center = (low + high) * .5f; size = high - low; }
-        public override string ToString() => $"Center: {center}, Extents: {extents}";
     }
 
     public struct BoneWeight

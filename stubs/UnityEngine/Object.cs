@@ -105,7 +105,6 @@ public sealed class GameObject : Object
         foreach (Type type in components.Where(t => t != typeof(RectTransform))) AddComponent(type);
     }
 
-    public bool activeSelf => active;
     public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
     public void SetActive(bool value)
@@ -178,7 +177,6 @@ public class Transform : Component, IEnumerable
     public Quaternion localRotation { get; set; } = Quaternion.identity;
     public Vector3 localScale { get; set; } = Vector3.one;
     public Transform parent { get => parentTransform; set => SetParent(value); }
-    public int childCount => children.Count;
     public Transform GetChild(int index) => children[index];
 
     public void SetParent(Transform parent, bool worldPositionStays = true)

@@ -74,7 +74,7 @@ public class CraftingStation : MonoBehaviour
 
 public class HitData
 {
-    public enum DamageType { Blunt = 1, Slash = 2, Pierce = 4, Fire = 32, Frost = 64 }
+    public enum DamageType { Blunt = 1, Slash = 2, Pierce = 4 }
     public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak, SlightlyResistant, SlightlyWeak }
 
     public struct DamageModPair
