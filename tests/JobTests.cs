@@ -22,6 +22,7 @@ public class JobTests
     {
         Game.World();
         Assert.Equal(1, Game.Logged("Converted chitin armor meshes loaded (male/female)."));
+        Assert.All(new[] { "m", "f" }, sex => Assert.Equal(new[] { "Helmet", "Chest", "Legs", "Legs" }, ArmorVisuals.Load(sex).Parts.Select(p => p.Slot)));
         string config = File.ReadAllText(Game.ConfigFile);
         Assert.Equal(4, config.Split("UpgradeTo4 = ").Length - 1);
         foreach (string entry in new[] { "[Recipe.ChitinCape]", "Station = forge", "MinimumStationLevel = 2", "Craft = Chitin:7, Iron:1", "UpgradeTo2 = Chitin:2,Iron:2",
