@@ -84,7 +84,6 @@ public class Humanoid : Character
     // Wears the item in its slot, shows it and updates the equip and set effects.
     public bool EquipItem(ItemDrop.ItemData item)
     {
-        m_equipped[item.m_shared.m_itemType] = item;
         string prefab = item.m_dropPrefab.name;
         switch (item.m_shared.m_itemType)
         {
@@ -95,6 +94,7 @@ public class Humanoid : Character
             case ItemDrop.ItemData.ItemType.Utility: m_visEquipment.SetUtilityItem(prefab); break;
             default: return false;
         }
+        m_equipped[item.m_shared.m_itemType] = item;
         UpdateEquipmentStatusEffects();
         return true;
     }
@@ -114,14 +114,12 @@ public class Humanoid : Character
 
 public class Player : Humanoid
 {
-    public static Player m_localPlayer;
     private readonly HashSet<string> m_knownRecipes = new();
     private CraftingStation m_currentStation;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
-        m_localPlayer = this;
         m_visEquipment = GetComponent<VisEquipment>();
         UpdateKnownRecipesList();
     }
