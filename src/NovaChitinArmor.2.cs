@@ -201,10 +201,11 @@ public sealed class Plugin : BepInEx.BaseUnityPlugin
             recipe.name = recipeName;
         }
         recipe!.m_item = item.GetComponent<ItemDrop>(); recipe.m_amount = 1;
-        // A new recipe starts disabled and is added only if it is enabled once Apply returns.
+        // A new recipe starts disabled and is added only if it is enabled once Apply returns;
+        // otherwise it is destroyed.
         if (createdRecipe) recipe.m_enabled = false;
         bool requirementsChanged = ArmorConfig.Apply(db, recipe, definition.Name, preferredForge);
-        if (!recipe.m_enabled) return false;
+        if (!recipe.m_enabled) { if (createdRecipe) Destroy(recipe); return false; }
         if (createdRecipe) db.m_recipes.Add(recipe);
         return requirementsChanged || createdRecipe;
     }

@@ -308,8 +308,10 @@ internal static class CrimsonCape
         }
         // The non-short-circuit | makes ArmorConfig.Apply run even when the item was just added.
         bool changed = addedItem | ArmorConfig.Apply(db, recipe, CrimsonCape.ItemName, preferredStation);
-        // The new recipe starts disabled and is added to the database only if Apply enabled it.
+        // The new recipe starts disabled and is added to the database only if Apply enabled it;
+        // otherwise it is destroyed.
         if (addedRecipe && recipe.m_enabled) { db.m_recipes.Add(recipe); changed = true; }
+        else if (addedRecipe) UnityEngine.Object.Destroy(recipe);
         return changed;
     }
 }

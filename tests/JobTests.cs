@@ -111,7 +111,21 @@ public class JobTests
             Assert.True(player.IsRecipeKnown("$nca_helmet"));
             Assert.Equal(1, Game.Logged("Forge recipe: ChitinHelmet; registered=True; station=$piece_artisan; minLevel=2"));
         }, (Helmet.Station, "artisan"), (Chest.Station, "artisan"), (Legs.Station, "artisan"));
+
+        // A recipe that stays disabled (its default resources are not loaded) is destroyed, not left behind at every query.
+        ObjectDB world = Game.World();
+        foreach (string item in new[] { "ChitinHelmet", "ChitinCape" }) world.m_recipes.Remove(world.Recipe(item));
+        world.m_items.RemoveAll(i => i.name is "DeerHide" or "LeatherScraps");
+        var harmony = new Harmony("nca.tests");
+        harmony.Patch(AccessTools.Constructor(typeof(Recipe)), postfix: new HarmonyMethod(typeof(JobTests), nameof(Track)));
+        var queried = new List<Recipe>();
+        try { for (int query = 0; query < 2; query++) Vanilla.SpawnPlayer().GetAvailableRecipes(ref queried); }
+        finally { harmony.UnpatchAll("nca.tests"); }
+        Assert.Equal((4, 0), (NewRecipes.Count, NewRecipes.Count(r => r)));
     }
+
+    private static readonly List<Recipe> NewRecipes = new();
+    private static void Track(Recipe __instance) => NewRecipes.Add(__instance);
 
     [Fact]
     public void CraftingList_GroupsTheRowsWithTheirItemType_AndRewritesPositions()
