@@ -160,11 +160,11 @@ public sealed class Plugin : BepInEx.BaseUnityPlugin
                 db.m_items.Add(item);
                 changed = true;
             }
-            var drop2 = item.GetComponent<ItemDrop>();
+            var itemDrop = item.GetComponent<ItemDrop>();
             // Re-applied on every pass, so an item already in the database ends up with the same
             // stats as a new one.
-            if (drop2 != null) { drop2.m_itemData.m_shared.m_armor = 8f; drop2.m_itemData.m_shared.m_armorPerLevel = 2f;
-                drop2.m_itemData.m_shared.m_movementModifier = 0f; drop2.m_itemData.m_shared.m_maxQuality = 4; }
+            if (itemDrop != null) { itemDrop.m_itemData.m_shared.m_armor = definition.Armor; itemDrop.m_itemData.m_shared.m_armorPerLevel = 2f;
+                itemDrop.m_itemData.m_shared.m_movementModifier = 0f; itemDrop.m_itemData.m_shared.m_maxQuality = 4; }
             if (EnsureRecipe(db, item, definition)) changed = true;
             RegisterNetworkPrefab(item);
         }
@@ -189,7 +189,7 @@ public sealed class Plugin : BepInEx.BaseUnityPlugin
         return result;
     }
 
-    private static bool EnsureRecipe(ObjectDB db, GameObject item, ArmorDefinition definition, CraftingStation? preferredForge = null)
+    private static bool EnsureRecipe(ObjectDB db, GameObject item, ArmorDefinition definition, CraftingStation? preferredStation = null)
     {
         string recipeName = "Recipe_" + definition.Name;
         if (db.m_recipes == null) return false;
@@ -204,7 +204,7 @@ public sealed class Plugin : BepInEx.BaseUnityPlugin
         // A new recipe starts disabled and is added only if it is enabled once Apply returns;
         // otherwise it is destroyed.
         if (createdRecipe) recipe.m_enabled = false;
-        bool requirementsChanged = ArmorConfig.Apply(db, recipe, definition.Name, preferredForge);
+        bool requirementsChanged = ArmorConfig.Apply(db, recipe, definition.Name, preferredStation);
         if (!recipe.m_enabled) { if (createdRecipe) Destroy(recipe); return false; }
         if (createdRecipe) db.m_recipes.Add(recipe);
         return requirementsChanged || createdRecipe;
@@ -212,19 +212,19 @@ public sealed class Plugin : BepInEx.BaseUnityPlugin
 
     /// <summary>
     /// Runs before every GetAvailableRecipes call. The current station is passed as the preferred
-    /// forge.
+    /// station.
     /// </summary>
     internal static void EnsureStationRecipes(Player? player)
     {
         if (player == null || ObjectDB.instance == null || prefabRoot == null) return;
-        CraftingStation? preferredForge = player.GetCurrentCraftingStation();
+        CraftingStation? preferredStation = player.GetCurrentCraftingStation();
         ObjectDB db = ObjectDB.instance;
-        bool changed = CrimsonCape.Register(db, prefabRoot, preferredForge);
+        bool changed = CrimsonCape.Register(db, prefabRoot, preferredStation);
         foreach (ArmorDefinition definition in Armor)
         {
             var item = FindItem(db, definition.Name);
             if (item == null) { Register(db); item = FindItem(db, definition.Name); }
-            if (item != null) changed |= EnsureRecipe(db, item, definition, preferredForge);
+            if (item != null) changed |= EnsureRecipe(db, item, definition, preferredStation);
         }
         if (changed)
             HarmonyLib.AccessTools.Method(typeof(Player), "UpdateKnownRecipesList")?.Invoke(player, null);
@@ -262,7 +262,7 @@ internal static class ObjectDbLifecyclePatch
     /// <summary>
     /// Only methods that exist on ObjectDB are patched.
     /// </summary>
-    private static System.Collections.Generic.IEnumerable<MethodBase> TargetMethods()
+    private static IEnumerable<MethodBase> TargetMethods()
     {
         foreach (string name in new[] { "Awake", "CopyOtherDB" })
             if (AccessTools.Method(typeof(ObjectDB), name) is { } method) yield return method;
