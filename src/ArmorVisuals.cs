@@ -20,7 +20,7 @@ internal static class ArmorVisuals {
   private static readonly Dictionary<(Mesh,int), Mesh> Masks = [];
   private static readonly Dictionary<Mesh, Mesh> MaskSources = [];
   private static readonly FieldInfo ShoulderHash = AccessTools.Field(typeof(VisEquipment), "m_currentShoulderItemHash");
-  private static readonly int CapeHash = StableHash("ChitinCape");
+  private static readonly int CapeHash = StableHash(CrimsonCape.ItemName);
   private static readonly Dictionary<int, Mesh> Linings = [];
   /// <summary>
   /// Maps the StableHash of an item prefab name to its equipment slot.
@@ -260,7 +260,6 @@ internal static class ArmorVisuals {
     if (material.HasProperty("_BumpMap")) material.EnableKeyword("_NORMALMAP");
     foreach (string property in new[] { "_Color","_BaseColor","_TintColor","_MainColor" })
       SetOpaqueColor(material, property);
-    if (material.HasProperty("_Color")) material.SetColor("_Color", Opaque(material.GetColor("_Color")));
     // Remove any inherited transparency/fade.
     foreach (string property in new[] { "_Opacity","_Alpha","_Transparency","_Fade","_FadeAmount" })
       SetOpaqueFloat(material, property, 1f);
@@ -501,10 +500,9 @@ internal static class ArmorVisuals {
     Model model = Load(vis.GetModelIndex() == 1 ? "f" : "m");
     if (!JoinedLegs.TryGetValue(model, out Mesh authored)) return;
 
-    string chest;
     // The legs count as covered only when the chest slot holds a registered item whose slot is
     // "Chest".
-    bool covered = ChestHash != null && Slots.TryGetValue((int)ChestHash.GetValue(vis), out chest) && chest == "Chest";
+    bool covered = ChestHash != null && Slots.TryGetValue((int)ChestHash.GetValue(vis), out string chest) && chest == "Chest";
     Mesh target = authored;
     // The tucked copy is made once per joined mesh and reused. When uncovered, the authored mesh
     // is swapped back.
@@ -689,12 +687,9 @@ internal static class ArmorVisuals {
       // sync; only the triangle lists are changed below.
       masked = UnityEngine.Object.Instantiate(mesh); masked.name = "ChitinBodyMask";
       // Classify each vertex by its strongest-weighted bone.
-      BoneWeight[] boneWeights = weights;
-      Transform[] boneTransforms = bones;
-      var deletedVertex = new bool[boneWeights.Length];
-      Vector3[] sourcePositions = sourceVertices;
-      for (int i = 0; i < boneWeights.Length; ++i) {
-        BoneWeight weight = boneWeights[i];
+      var deletedVertex = new bool[weights.Length];
+      for (int i = 0; i < weights.Length; ++i) {
+        BoneWeight weight = weights[i];
         int controller = weight.boneIndex0;
         float strongest = weight.weight0;
         // Ties keep the earlier influence, because only a strictly larger weight replaces the
@@ -702,9 +697,9 @@ internal static class ArmorVisuals {
         if (weight.weight1 > strongest) { controller = weight.boneIndex1; strongest = weight.weight1; }
         if (weight.weight2 > strongest) { controller = weight.boneIndex2; strongest = weight.weight2; }
         if (weight.weight3 > strongest) controller = weight.boneIndex3;
-        if (boneTransforms != null && boneTransforms.Length > 0 && controller >= 0 &&
-            controller < boneTransforms.Length && boneTransforms[controller] != null) {
-          string name = boneTransforms[controller].name;
+        if (bones != null && bones.Length > 0 && controller >= 0 &&
+            controller < bones.Length && bones[controller] != null) {
+          string name = bones[controller].name;
           bool headBone = name == "Head" || name == "Jaw";
           bool lowerLimb = name == "Hips" || name.Contains("Leg") || name.Contains("Foot") || name.Contains("Toe");
           bool upperBody = name.StartsWith("Spine") || name.Contains("Arm") || name.Contains("Hand") || name.Contains("Shoulder");
@@ -716,8 +711,8 @@ internal static class ArmorVisuals {
             deletedVertex[i] = true;
           // Leg armor also hides a central band, |x| < .0033 and .008 ≤ z < .01195, whatever bone
           // drives it. The band's top edge matches the waist cut below.
-          if ((concealedRegions & 2) != 0 && Mathf.Abs(sourcePositions[i].x) < .00330f
-              && sourcePositions[i].z >= .00800f && sourcePositions[i].z < .01195f)
+          if ((concealedRegions & 2) != 0 && Mathf.Abs(sourceVertices[i].x) < .00330f
+              && sourceVertices[i].z >= .00800f && sourceVertices[i].z < .01195f)
             deletedVertex[i] = true;
           if (name == "Neck" && (concealedRegions & 4) != 0) deletedVertex[i] = true;
         }
