@@ -2,7 +2,7 @@ namespace NovaChitinArmor;
 using System.Linq;
 internal static class MeshCut
 {
-    private struct V { public UnityEngine.Vector3 p,n; public UnityEngine.Vector2 uv; public UnityEngine.Vector4 tangent; public UnityEngine.BoneWeight w; }
+    private struct Vertex { public UnityEngine.Vector3 p,n; public UnityEngine.Vector2 uv; public UnityEngine.Vector4 tangent; public UnityEngine.BoneWeight w; }
     /// <summary>
     /// Merges both vertices' four bone influences, scaled by 1-t and t, then keeps the four
     /// heaviest and rescales them to sum to 1. Example: bone 2 at 1.0 and bone 5 at 1.0 with t=0.25
@@ -22,28 +22,28 @@ internal static class MeshCut
     /// <summary>
     /// Interpolated unit normals come out shorter than 1, so they are renormalised.
     /// </summary>
-    private static V Lerp(V a,V b,float t)=>new V{p=UnityEngine.Vector3.Lerp(a.p,b.p,t),n=UnityEngine.Vector3.Lerp(a.n,b.n,t).normalized,uv=UnityEngine.Vector2.Lerp(a.uv,b.uv,t),tangent=UnityEngine.Vector4.Lerp(a.tangent,b.tangent,t),w=Blend(a.w,b.w,t)};
+    private static Vertex Lerp(Vertex a,Vertex b,float t)=>new Vertex{p=UnityEngine.Vector3.Lerp(a.p,b.p,t),n=UnityEngine.Vector3.Lerp(a.n,b.n,t).normalized,uv=UnityEngine.Vector2.Lerp(a.uv,b.uv,t),tangent=UnityEngine.Vector4.Lerp(a.tangent,b.tangent,t),w=Blend(a.w,b.w,t)};
     /// <summary>
     /// Output is unindexed, with three new vertices per triangle. This is why UInt32 indices are
     /// set below.
     /// </summary>
     internal static UnityEngine.Mesh Clip(UnityEngine.Mesh src,int[] triangles,float height,bool above,bool rim=false,bool trunkOnly=false,bool neckOnly=false)
     {
-        var v=src.vertices;var n=src.normals;var u=src.uv;var t=src.tangents;var bw=src.boneWeights;var verts=new System.Collections.Generic.List<V>();var idx=new System.Collections.Generic.List<int>();
-        void Add(V a,V b,V c){int start=verts.Count;verts.Add(a);verts.Add(b);verts.Add(c);idx.Add(start);idx.Add(start+1);idx.Add(start+2);}
+        var v=src.vertices;var n=src.normals;var u=src.uv;var t=src.tangents;var bw=src.boneWeights;var verts=new System.Collections.Generic.List<Vertex>();var idx=new System.Collections.Generic.List<int>();
+        void Add(Vertex a,Vertex b,Vertex c){int start=verts.Count;verts.Add(a);verts.Add(b);verts.Add(c);idx.Add(start);idx.Add(start+1);idx.Add(start+2);}
         for(int ti=0;ti<triangles.Length;ti+=3)
         {
-            var src3=new System.Collections.Generic.List<V>();
-            for(int k=0;k<3;k++){int i=triangles[ti+k];src3.Add(new V{p=v[i],n=n[i],uv=u[i],tangent=t[i],w=bw[i]});}
+            var corners=new System.Collections.Generic.List<Vertex>();
+            for(int k=0;k<3;k++){int i=triangles[ti+k];corners.Add(new Vertex{p=v[i],n=n[i],uv=u[i],tangent=t[i],w=bw[i]});}
             // These filters test whole triangles: if any corner is at |x| >= 0.0035 (or, for the
             // neck, z < 0.014), the triangle is copied uncut.
-            if(neckOnly && src3.Any(x=>System.Math.Abs(x.p.x)>=0.0035f || x.p.z<0.014f)) { Add(src3[0],src3[1],src3[2]); continue; }
-            if(trunkOnly && src3.Any(x=>System.Math.Abs(x.p.x)>=0.0035f)) { Add(src3[0],src3[1],src3[2]); continue; }
-            var kept=new System.Collections.Generic.List<V>();var cut=new System.Collections.Generic.List<V>();
+            if(neckOnly && corners.Any(x=>System.Math.Abs(x.p.x)>=0.0035f || x.p.z<0.014f)) { Add(corners[0],corners[1],corners[2]); continue; }
+            if(trunkOnly && corners.Any(x=>System.Math.Abs(x.p.x)>=0.0035f)) { Add(corners[0],corners[1],corners[2]); continue; }
+            var kept=new System.Collections.Generic.List<Vertex>();var cut=new System.Collections.Generic.List<Vertex>();
             for(int k=0;k<3;k++)
             {
                 // Both tests include equality, so a vertex exactly at height counts as kept.
-                var a=src3[k]; var b=src3[(k+1)%3]; bool ai=above?a.p.z>=height:a.p.z<=height; bool bi=above?b.p.z>=height:b.p.z<=height;
+                var a=corners[k]; var b=corners[(k+1)%3]; bool ai=above?a.p.z>=height:a.p.z<=height; bool bi=above?b.p.z>=height:b.p.z<=height;
                 if(ai)kept.Add(a);
                 // Dividing is safe here because ai!=bi means the two z values differ; the z is
                 // then snapped to height to drop rounding error. Example: z 0.1 to 0.3 cut at 0.2
