@@ -307,7 +307,7 @@ internal static class CrimsonCape
             recipe.m_enabled = false;
         }
         // The non-short-circuit | makes ArmorConfig.Apply run even when the item was just added.
-        bool changed = addedItem | ArmorConfig.Apply(db, recipe, CrimsonCape.ItemName, preferredStation);
+        bool changed = addedItem | ArmorConfig.Apply(db, recipe, ItemName, preferredStation);
         // The new recipe starts disabled and is added to the database only if Apply enabled it;
         // otherwise it is destroyed.
         if (addedRecipe && recipe.m_enabled) { db.m_recipes.Add(recipe); changed = true; }
